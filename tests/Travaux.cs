@@ -9,6 +9,9 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Office.Core;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+using QualeLia.Volet;
 using Xunit;
 using Word = Microsoft.Office.Interop.Word;
 
@@ -66,9 +69,42 @@ public class Travaux : IDisposable
         Environment.SetEnvironmentVariable(serveur ? "GARDETOR_BIB_LIAISON_SRV" : "GARDETOR_BIB_LIAISON", _fichier);
     }
 
-    private string Montrer() { return ((dynamic)_word.AddIn.Object).Montrer(); }
+    private string Montrer(bool serveur = false)
+    {
+        dynamic service = _word.AddIn.Object;
+        return serveur ? service.MontrerServeur() : service.Montrer();
+    }
 
     private CustomTaskPane Volet => _word.Usine.Volets.Last();
+    private WebView2 Vue => _word.ActiveWindow.Vue;
+    private string Page(int port) => "http://127.0.0.1:" + port + "/volet/?s=V1";
+
+    // La page du volet actif poste un message ; les appels à Word suivent (BeginInvoke).
+    private void Poste(string message)
+    {
+        Vue.CoreWebView2.PagePoste(message);
+        Application.DoEvents();
+    }
+
+    // Ce que la page a reçu.
+    private string[] Recu()
+    {
+        return _sortie.ToString().Split('\n').Where(l => l.StartsWith("page <- ")).Select(l => l.Substring(8).TrimEnd('\r')).ToArray();
+    }
+
+    private string[] Reponses(params string[] typesTextes)
+    {
+        return Enumerable.Range(0, typesTextes.Length / 2)
+            .Select(i => "{\"type\":\"" + typesTextes[2 * i] + "\",\"texte\":\"" + typesTextes[2 * i + 1] + "\"}").ToArray();
+    }
+
+    [Fact]
+    public void Le_complement_se_charge_puis_oublie_l_usine()
+    {
+        Assert.IsType<Service>(_word.AddIn.Object);
+        _word.Quitter();
+        Assert.Equal("usine de volets indisponible", Montrer());
+    }
 
     [Fact]
     public void Montrer_bascule_le_volet_de_la_fenetre_active()
@@ -77,7 +113,7 @@ public class Travaux : IDisposable
         Assert.Equal("", Montrer());
         Assert.Equal(("QualeLia", 2, 430, true), (Volet.Title, Volet.DockPosition, Volet.Width, Volet.Visible));
         Assert.Same(_word.ActiveWindow, Volet.Window);
-        Assert.Equal("http://127.0.0.1:" + _port + "/volet/?s=V1", _word.ActiveWindow.Vue.CoreWebView2.Source);
+        Assert.Equal(Page(_port), Vue.CoreWebView2.Source);
         Assert.Equal(new[] { "/volet/?s=V1" }, _servies);
 
         Assert.Equal("", Montrer());
@@ -86,7 +122,118 @@ public class Travaux : IDisposable
         Liaison("port=" + PortLibre() + "\nvolet=V1");
         Assert.Equal("", Montrer());
         Assert.True(Volet.Visible);
-        Assert.Contains("QualeLia ne répond pas", _word.ActiveWindow.Vue.Text);
+        Assert.Contains("QualeLia ne répond pas", Vue.Text);
         Assert.Single(_word.Usine.Volets);
+    }
+
+    [Fact]
+    public void Chaque_fenetre_a_son_volet_et_celui_d_une_fenetre_fermee_est_supprime()
+    {
+        Liaison("port=" + _port + "\nvolet=V1");
+        Word.Window premiere = _word.ActiveWindow;
+        Montrer();
+        Word.Window seconde = _word.Nouveau();
+        Assert.Equal("", Montrer());
+        Assert.Equal(2, _word.Usine.Volets.Count);
+        Assert.Same(seconde, Volet.Window);
+        seconde.Close();
+        Assert.Equal("", Montrer());
+        Assert.False(Assert.Single(_word.Usine.Volets).Visible);
+        premiere.Close();
+        Assert.Equal("aucun document", Montrer());
+    }
+
+    [Fact]
+    public void MontrerServeur_ouvre_l_origine_du_serveur()
+    {
+        Liaison("url=http://127.0.0.1:" + _port + "/compte/word?x=1\nvolet=V1", true);
+        Assert.Equal("", Montrer(true));
+        Assert.Equal(Page(_port), Vue.CoreWebView2.Source);
+        Poste("inserer:T1");
+        Assert.Equal(Reponses("insertion", "InsererParagrapheIA(srv:T1)"), Recu());
+        Montrer(true);
+        Liaison("url=ftp://127.0.0.1:" + _port + "/\nvolet=V1", true);
+        Montrer(true);
+        Assert.Contains("QualeLia Serveur ne répond pas", Vue.Text);
+    }
+
+    [Fact]
+    public void La_liaison_est_lue_ligne_a_ligne_et_la_page_n_est_pas_rechargee()
+    {
+        Liaison("volet=X\nport=1\nsans egal\nport=" + _port + "\nvolet=a=b");
+        Montrer();
+        Montrer();
+        Montrer();
+        Assert.Equal(new[] { "/volet/?s=a=b" }, _servies);
+    }
+
+    [Fact]
+    public void Sans_reponse_le_volet_montre_la_page_d_absence_puis_reessaie()
+    {
+        int mort = PortLibre();
+        Liaison("port=" + mort + "\nvolet=V1");
+        Montrer();
+        Assert.Contains("QualeLia ne répond pas", Vue.Text);
+        // La page d'absence est hors de la base : ses messages sont ignorés, sauf « reessayer ».
+        Poste("contexte");
+        Assert.Empty(Recu());
+        Liaison("port=" + mort + "\nvolet=V1\nlangue=en");
+        Poste("reessayer");
+        Assert.Contains("QualeLia does not answer", Vue.Text);
+        Liaison("port=" + _port + "\nvolet=V1");
+        Poste("reessayer");
+        Assert.Equal(Page(_port), Vue.CoreWebView2.Source);
+    }
+
+    [Fact]
+    public void Le_navigateur_reste_sur_les_pages_du_volet()
+    {
+        Liaison("port=" + _port + "\nvolet=V1");
+        Montrer();
+        CoreWebView2 w = Vue.CoreWebView2;
+        CoreWebView2Settings r = w.Settings;
+        Assert.False(r.AreDevToolsEnabled || r.IsStatusBarEnabled || r.AreHostObjectsAllowed || r.IsGeneralAutofillEnabled || r.IsPasswordAutosaveEnabled);
+        w.Navigate("http://127.0.0.1:" + _port + "/ailleurs/");
+        Assert.Equal(Page(_port), w.Source);
+        Assert.Equal(new[] { "/volet/?s=V1" }, _servies);
+        string origine = "http://127.0.0.1:" + _port;
+        Assert.Equal(CoreWebView2PermissionState.Allow, w.PageDemandePermission(CoreWebView2PermissionKind.Microphone, origine + "/volet/"));
+        Assert.Equal(CoreWebView2PermissionState.Deny, w.PageDemandePermission(CoreWebView2PermissionKind.Microphone, "http://127.0.0.1:" + PortLibre() + "/"));
+        Assert.Equal(CoreWebView2PermissionState.Deny, w.PageDemandePermission(CoreWebView2PermissionKind.Camera, origine + "/volet/"));
+        Assert.True(w.PageOuvreFenetre(origine + "/volet/"));
+    }
+
+    [Fact]
+    public void Les_messages_de_la_page_appellent_les_macros()
+    {
+        Liaison("port=" + _port + "\nvolet=V1");
+        Montrer();
+        foreach (string m in new[] { "inserer:T1", "contexte", "bibliographie", "relire", "italiques:I \"é\"",
+                                     "montrer:M", "appliquer:a\u0001b\u0001c", "appliquer:a\u0001b" })
+            Poste(m);
+        Assert.Equal(Reponses("insertion", "InsererParagrapheIA(T1)", "contexte", "ContexteVolet()",
+            "bibliographie", "ok", "relire", "TexteRelecture()", "italiques", "ItaliquesManquants(I \\\"\\u00e9\\\")",
+            "montrer", "MontrerPassage(M)", "appliquer", "AppliquerCorrection(a, b, c)"), Recu());
+    }
+
+    [Fact]
+    public void Une_macro_absente_du_modele_repond_erreur()
+    {
+        Liaison("port=" + _port + "\nvolet=V1");
+        Montrer();
+        _word.Modele.Clear();
+        foreach (string m in new[] { "inserer:T1", "contexte", "bibliographie", "relire" })
+            Poste(m);
+        Assert.Equal(Reponses("insertion", "erreur=Macro introuvable : InsererParagrapheIA", "contexte", "",
+            "bibliographie", "erreur=Macro introuvable : InsererBibliographie",
+            "relire", "erreur=Macro introuvable : TexteRelecture"), Recu());
+    }
+
+    [Fact]
+    public void Sans_WebView2_le_volet_le_dit()
+    {
+        Environment.SetEnvironmentVariable("WEBVIEW2_ABSENT", "1");
+        Assert.Equal("", Montrer());
+        Assert.StartsWith("Le composant Microsoft Edge WebView2 manque", Volet.ContentControl.Controls[0].Text);
     }
 }

@@ -117,12 +117,12 @@ namespace Microsoft.Office.Core
 
     public class CTPFactory : ICTPFactory
     {
-        // Les volets créés, dans l'ordre.
+        // Les volets qui existent, dans l'ordre de création.
         public readonly List<CustomTaskPane> Volets = new List<CustomTaskPane>();
 
         public object CreateCTP(string ctpAxId, string ctpTitle, object ctpParentWindow)
         {
-            var volet = new CustomTaskPane((Control)Activator.CreateInstance(Application.Inscrit(ctpAxId)), ctpTitle, (Window)ctpParentWindow);
+            var volet = new CustomTaskPane(this, (Control)Activator.CreateInstance(Application.Inscrit(ctpAxId)), ctpTitle, (Window)ctpParentWindow);
             Volets.Add(volet);
             return volet;
         }
@@ -130,12 +130,14 @@ namespace Microsoft.Office.Core
 
     public class CustomTaskPane
     {
+        private readonly CTPFactory _usine;
         private readonly Window _fenetre;
         private int _position;
         private bool _visible;
 
-        internal CustomTaskPane(Control contenu, string titre, Window fenetre)
+        internal CustomTaskPane(CTPFactory usine, Control contenu, string titre, Window fenetre)
         {
+            _usine = usine;
             ContentControl = contenu;
             Title = titre;
             _fenetre = fenetre;
@@ -155,6 +157,10 @@ namespace Microsoft.Office.Core
         // Comme chez Office, lève une fois sa fenêtre fermée.
         public Window Window => _fenetre.IsDisposed ? throw new COMException("La fenêtre du volet est fermée.") : _fenetre;
 
-        public void Delete() { ContentControl.Dispose(); }
+        public void Delete()
+        {
+            _usine.Volets.Remove(this);
+            ContentControl.Dispose();
+        }
     }
 }
