@@ -291,7 +291,7 @@ namespace QualeLia.Volet
         private void InsererBibliographie()
         {
             string res = "ok";
-            try { ((dynamic)Connect.Word).Run("InsererBibliographie"); }
+            try { Connect.Word.Run("InsererBibliographie"); }
             catch (Exception e) { res = "erreur=" + e.Message; }
             Envoyer("bibliographie", res);
         }
@@ -300,7 +300,7 @@ namespace QualeLia.Volet
         {
             string res;
             // In server mode the ticket is prefixed with "srv:" before it reaches the macro.
-            try { res = (string)((dynamic)Connect.Word).Run("InsererParagrapheIA", (_serveur ? "srv:" : "") + ticket); }
+            try { res = (string)Connect.Word.Run("InsererParagrapheIA", (_serveur ? "srv:" : "") + ticket); }
             catch (Exception e) { res = "erreur=" + e.Message; }
             Envoyer("insertion", res ?? "");
         }
@@ -308,7 +308,7 @@ namespace QualeLia.Volet
         private void EnvoyerContexte()
         {
             string c;
-            try { c = (string)((dynamic)Connect.Word).Run("ContexteVolet"); }
+            try { c = (string)Connect.Word.Run("ContexteVolet"); }
             catch { c = ""; }
             Envoyer("contexte", c ?? "");
         }
