@@ -99,7 +99,7 @@ namespace QualeLia.Volet
 				try
 				{
 					// La propriété Window d'un volet fermé lève : c'est notre détection
-					long fenêtre = (long)_volets[clé].Window.Hwnd;
+					_ = _volets[clé].Window.Hwnd;
 				}
 				catch
 				{

@@ -146,8 +146,7 @@ namespace QualeLia.Volet
                 Directory.CreateDirectory(data);
                 var env = await CoreWebView2Environment.CreateAsync(null, data);
                 await _vue.EnsureCoreWebView2Async(env);
-                CoreWebView2 w = _vue.CoreWebView2;
-                Configurer(w);
+                Configurer(_vue.CoreWebView2);
                 _pret = true;
                 if (_demande) Naviguer();
             }
@@ -272,16 +271,15 @@ namespace QualeLia.Volet
             string res;
             try
             {
-                dynamic apl = Connect.Word;
                 // Callers pass 0, 1 or 3 arguments. The default branch reads exactly three.
                 switch (args.Length)
                 {
                     case 0:
-                        res = (string)apl.Run(nom); break;
+                        res = (string)Connect.Word.Run(nom); break;
                     case 1:
-                        res = (string)apl.Run(nom, args[0]); break;
+                        res = (string)Connect.Word.Run(nom, args[0]); break;
                     default:
-                        res = (string)apl.Run(nom, args[0], args[1], args[2]); break;
+                        res = (string)Connect.Word.Run(nom, args[0], args[1], args[2]); break;
                 }
             }
             catch (Exception e) { res = "erreur=" + e.Message; }
